@@ -28,8 +28,7 @@ namespace Evrerel.Core.FileService
         public IList<ImportColumn[]> Parse(MemoryStream stream)
         {
             IList<ImportColumn[]> rtnDatas = new List<ImportColumn[]>();
-            // GB2312 needs a registered code-pages encoding provider on .NET 7, otherwise
-            // GetEncoding throws.
+            // GB2312 comes from the code-pages provider that AddVtFileService registers.
             var encoding = Encoding.GetEncoding("GB2312");
             // Rewinds so a stream already written or read is parsed from the start.
             stream.Position = 0;

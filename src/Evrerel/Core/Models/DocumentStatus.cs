@@ -1,0 +1,8 @@
+namespace Evrerel.Core.Models
+{
+    public enum DocumentStatus
+    {
+        New,
+        Submitted
+    }
+}

@@ -1,0 +1,10 @@
+namespace Evrerel.Core.Models
+{
+    public enum ExcelFunctionType
+    {
+        static_value,
+        sum,
+        avg,
+        count
+    }
+}

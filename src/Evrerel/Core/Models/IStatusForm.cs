@@ -1,0 +1,7 @@
+namespace Evrerel.Core.Models
+{
+    public interface IStatusForm
+    {
+        DocumentStatus Status { get; }
+    }
+}

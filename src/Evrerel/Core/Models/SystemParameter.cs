@@ -1,0 +1,7 @@
+namespace Evrerel.Core.Models
+{
+    public class SystemParameter
+    {
+        public string Id { get; set; }
+    }
+}
