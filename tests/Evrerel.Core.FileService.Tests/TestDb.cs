@@ -21,6 +21,7 @@ namespace Evrerel.Core.FileService.Tests
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
             modelBuilder.Entity<TestOrder>().HasIndex(o => o.Code).IsUnique();
+            modelBuilder.Entity<TestOrder>().HasIndex(o => o.Name).IsUnique();
         }
     }
 }

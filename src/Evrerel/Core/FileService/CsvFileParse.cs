@@ -52,7 +52,7 @@ namespace Evrerel.Core.FileService
                     {
                         // A data row with more fields than the header throws
                         // IndexOutOfRangeException here; a shorter row just yields fewer columns.
-                        datas[i] = new ImportColumn(i, columnNames[i], values[i]);
+                        datas[i] = new ImportColumn(i + 1, columnNames[i], values[i]);
                     }
                     rtnDatas.Add(datas);
                 }

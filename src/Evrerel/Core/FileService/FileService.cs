@@ -170,6 +170,8 @@ namespace Evrerel.Core.FileService
                                             catch (Exception ex)
                                             {
                                                 fails.Add(seq + 1, ex.GetBaseException().Message);
+                                                // Drops the failed row, so later saves do not send it again.
+                                                _db.Reset();
                                             }
                                             finally { seq++; }
                                         }
@@ -216,11 +218,11 @@ namespace Evrerel.Core.FileService
                                                 {
                                                     _item = beforeSave(item, mode);
                                                 }
-                                                // Documents past the New status are rejected, and
-                                                // the rejection is reported as that row's failure.
-                                                if (_item is IStatusForm)
+                                                // Stored documents past the New status are rejected,
+                                                // and the rejection is reported as that row's failure.
+                                                if (existItem is IStatusForm)
                                                 {
-                                                    if (((IStatusForm)_item).Status != DocumentStatus.New) throw new Exception("单据不是新增状态，不能更新！");
+                                                    if (((IStatusForm)existItem).Status != DocumentStatus.New) throw new Exception("单据不是新增状态，不能更新！");
                                                 }
 
                                                 // The identity and creation audit fields are carried
@@ -245,6 +247,7 @@ namespace Evrerel.Core.FileService
                                             catch (Exception ex)
                                             {
                                                 fails.Add(seq + 1, ex.GetBaseException().Message);
+                                                _db.Reset();
                                             }
                                             finally { seq++; }
                                         }
@@ -254,7 +257,7 @@ namespace Evrerel.Core.FileService
                                         }
                                         else
                                         {
-                                            // Unlike insert mode, no Reset follows this rollback.
+                                            // Failed rows were already reset in the catch above.
                                             transaction.Rollback();
                                         }
                                     }
@@ -440,10 +443,13 @@ namespace Evrerel.Core.FileService
                                         }
                                         else
                                         {
-                                            // Convert.ChangeType does not handle Nullable types,
-                                            // so a nullable non-date property with a value throws
-                                            // here and the row is reported.
-                                            val = Convert.ChangeType(column1.Value, type1);
+                                            // A nullable property takes its underlying type, and
+                                            // stays null for an empty cell.
+                                            var underlying = Nullable.GetUnderlyingType(type1);
+                                            if (underlying == null)
+                                                val = Convert.ChangeType(column1.Value, type1);
+                                            else if (!string.IsNullOrEmpty(column1.Value?.ToString()))
+                                                val = Convert.ChangeType(column1.Value, underlying);
                                         }
                                         pi.SetValue(obj, val);
                                     }

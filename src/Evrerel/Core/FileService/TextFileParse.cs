@@ -42,9 +42,8 @@ namespace Evrerel.Core.FileService
                     var datas = new ImportColumn[values.Length];
                     for (int i = 0; i < values.Length; i++)
                     {
-                        // The index here is 0-based, unlike the 1-based index used by
-                        // ExcelFileParse.
-                        datas[i] = new ImportColumn(i, columnNames[i], values[i]);
+                        // Columns are numbered from 1, as in ExcelFileParse.
+                        datas[i] = new ImportColumn(i + 1, columnNames[i], values[i]);
                     }
                     rtnDatas.Add(datas);
                 }
