@@ -631,11 +631,8 @@ namespace Evrerel.Core.FileService
                                 ExcelPicture excelPicture = null;
                                 if (image != null)
                                 {                                                      
-                                    // The picture name joins the row and column numbers without a
-                                    // separator, so different cells can produce the same name.
-                                    // Example: row 1, column 12 and row 11, column 2 both give
-                                    // "pic112".
-                                    excelPicture = worksheet.Drawings.AddPicture("pic" + i.ToString() + a.ToString(), image);
+                                    // The picture is named by its row and column, e.g. "pic11_2".
+                                    excelPicture = worksheet.Drawings.AddPicture("pic" + i.ToString() + "_" + a.ToString(), image);
                                     //图片看做单元格，设置图片起始行，起始列，因为从0开始计算，所以要-1
                                     excelPicture.From.Column = a - 1;
                                     excelPicture.From.Row = i - 1;
@@ -972,11 +969,12 @@ namespace Evrerel.Core.FileService
                 var table = (JArray)source["Table"];
                 foreach (var item in table)
                 {
-                    // Cells are read by the JSON column names, one per entry in "Columns".
-                    for (var a = 1; a <= colCount; a++)
+                    // Cells are read by each column's Field, which is the JSON column name when
+                    // "Columns" is given.
+                    for (var a = 1; a <= cellCount; a++)
                     {
                         var colSymbol = exportCols[a - 1];
-                        var colName = ((JArray)cols)[a - 1]["Name"].Value<string>();
+                        var colName = colSymbol.Field;
 
                         var v = item[colName];
                         object objVal = null;
@@ -999,7 +997,7 @@ namespace Evrerel.Core.FileService
                                 ExcelPicture excelPicture = null;
                                 if (image != null)
                                 {
-                                    excelPicture = worksheet.Drawings.AddPicture("pic" + i.ToString() + a.ToString(), image);
+                                    excelPicture = worksheet.Drawings.AddPicture("pic" + i.ToString() + "_" + a.ToString(), image);
                                     //图片看做单元格，设置图片起始行，起始列，因为从0开始计算，所以要-1
                                     excelPicture.From.Column = a - 1;
                                     excelPicture.From.Row = i - 1;
