@@ -20,7 +20,7 @@ namespace Evrerel.Core.FileService.Tests
 
         private static JObject Json(bool withColumns)
         {
-            var json = JObject.Parse("{ Table: [ { Code: 'A', Qty: 1 }, { Code: 'B', Qty: 2 } ] }");
+            var json = JObject.Parse("{ Table: [ { Code: 'A,1', Qty: 1 }, { Code: 'B', Qty: 2 } ] }");
             if (withColumns)
             {
                 json["Columns"] = new JArray(
@@ -34,13 +34,13 @@ namespace Evrerel.Core.FileService.Tests
         public void CsvAndText_OfAList_WithHeaderSeparatorAndSpaceRows()
         {
             using var host = new TestHost();
-            var rows = new[] { new { Name = "中", Qty = 1 }, new { Name = "文", Qty = 2 } };
+            var rows = new[] { new { Name = "中", Qty = 1 }, new { Name = "文\"x\"", Qty = 2 } };
 
             var csv = host.Files.ToCSV(rows, true, ";", 1);
             var text = host.Files.ToText(rows, true, ";", 1);
 
-            Assert.Equal("Name;Qty\n中;1\n\n文;2\n\n", Encoding.GetEncoding("GB2312").GetString(csv));
-            Assert.Equal("Name;Qty\n中;1\n\n文;2\n\n", Encoding.UTF8.GetString(text));
+            Assert.Equal("Name;Qty\n中;1\n\n\"文\"\"x\"\"\";2\n\n", Encoding.GetEncoding("GB2312").GetString(csv));
+            Assert.Equal("Name;Qty\n中;1\n\n文\"x\";2\n\n", Encoding.UTF8.GetString(text));
         }
 
         [Fact]
@@ -91,7 +91,7 @@ namespace Evrerel.Core.FileService.Tests
             var csv = host.Files.ToCSV(Json(true), true);
             var sheet = Sheet(host.Files.ToExcel(Json(true)));
 
-            Assert.Equal("Code,Qty\nA,1\nB,2\n", Encoding.UTF8.GetString(csv));
+            Assert.Equal("Code,Qty\n\"A,1\",1\nB,2\n", Encoding.UTF8.GetString(csv));
             Assert.Equal(new object[] { "Code", "Qty", "B", 2d }, new[] { sheet.Cells[1, 1].Value, sheet.Cells[1, 2].Value, sheet.Cells[3, 1].Value, Convert.ToDouble(sheet.Cells[3, 2].Value) });
         }
 

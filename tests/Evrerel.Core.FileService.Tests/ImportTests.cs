@@ -39,7 +39,7 @@ namespace Evrerel.Core.FileService.Tests
         public void Insert_SavesEveryRowWithTheUserAsCreator(string type)
         {
             using var host = new TestHost();
-            var file = TestHost.Upload("orders." + type, TestFiles.Make(type, Header, new[] { "B1", "bolt", "7", "2.5" }, new[] { "B2", "nut", "3", "" }));
+            var file = TestHost.Upload("orders." + type, TestFiles.Make(type, Header, new[] { "B1", "bolt", "7", "2.5", "" }, new[] { "B2", "nut", "3", "" }));
 
             var result = host.Files.ParseAndSaveAsync(file, ByName(), beforeSave: (o, mode) => { o.Name += "-" + mode; return o; });
 
@@ -122,15 +122,15 @@ namespace Evrerel.Core.FileService.Tests
         }
 
         [Fact]
-        public void Parse_ConvertsNullablesAndReportsBadRowsByFileRow()
+        public void Parse_ConvertsQuotedAndEmptyCellsAndReportsBadRowsByFileRow()
         {
             using var host = new TestHost();
-            var rows = TestFiles.Make("csv", Header, new[] { "B1", "bolt", "7", "2.5" }, new[] { "B2", "nut", "", "1" }, new[] { "B3", "cog", "2", "" });
+            var rows = TestFiles.Make("csv", Header, new[] { "B1", "bolt", "7", "2.5" }, new[] { "B2", "\"nut, \"\"M8\"\"\"", "", "1" }, new[] { "B3", "cog", "many", "" });
 
             var (list, fails) = host.Files.Parse(TestHost.Upload("orders.csv", rows), ByName());
 
-            Assert.Equal(new double?[] { 2.5, 1, null }, list.Select(o => o.Price));
-            Assert.Equal(new[] { 3 }, fails.Keys);
+            Assert.Equal(new[] { "bolt:7:2.5", "nut, \"M8\":0:1", "cog:0:" }, list.Select(o => $"{o.Name}:{o.Qty}:{o.Price}"));
+            Assert.Equal(new[] { 4 }, fails.Keys);
         }
 
         [Fact]

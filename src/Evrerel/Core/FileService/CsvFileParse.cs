@@ -37,22 +37,20 @@ namespace Evrerel.Core.FileService
                 var columnLine = reader.ReadLine();
                 string[] columnNames;
                 if (columnLine != null)
-                     columnNames = columnLine.Split(',');
+                     columnNames = SplitLine(columnLine);
                 else
                      throw new Exception("第一行为列名，不能为空");
           
                 while (!reader.EndOfStream)
                 {
                     columnLine = reader.ReadLine();
-                    // Splits on every comma with no quote handling, so a quoted value containing a
-                    // comma shifts the later columns.
-                    var values = columnLine.Split(',');
+                    var values = SplitLine(columnLine);
                     var datas = new ImportColumn[values.Length];
                     for (int i = 0; i < values.Length; i++)
                     {
-                        // A data row with more fields than the header throws
-                        // IndexOutOfRangeException here; a shorter row just yields fewer columns.
-                        datas[i] = new ImportColumn(i + 1, columnNames[i], values[i]);
+                        // A field past the header has a null name; a shorter row just yields fewer
+                        // columns.
+                        datas[i] = new ImportColumn(i + 1, i < columnNames.Length ? columnNames[i] : null, values[i]);
                     }
                     rtnDatas.Add(datas);
                 }
@@ -60,5 +58,39 @@ namespace Evrerel.Core.FileService
             return rtnDatas;
         }
 
+        /// <summary>
+        /// Splits a line on the commas outside double quotes. A field that starts with a quote
+        /// loses its quotes, and "" inside it stands for one quote.
+        /// </summary>
+        private static string[] SplitLine(string line)
+        {
+            var values = new List<string>();
+            var value = new StringBuilder();
+            var quoted = false;
+            for (int i = 0; i < line.Length; i++)
+            {
+                var c = line[i];
+                if (quoted)
+                {
+                    if (c != '"')
+                        value.Append(c);
+                    else if (i + 1 < line.Length && line[i + 1] == '"')
+                        value.Append(line[++i]);
+                    else
+                        quoted = false;
+                }
+                else if (c == '"' && value.Length == 0)
+                    quoted = true;
+                else if (c == ',')
+                {
+                    values.Add(value.ToString());
+                    value.Clear();
+                }
+                else
+                    value.Append(c);
+            }
+            values.Add(value.ToString());
+            return values.ToArray();
+        }
     }
 }

@@ -443,12 +443,11 @@ namespace Evrerel.Core.FileService
                                         }
                                         else
                                         {
-                                            // A nullable property takes its underlying type, and
-                                            // stays null for an empty cell.
-                                            var underlying = Nullable.GetUnderlyingType(type1);
-                                            if (underlying == null)
-                                                val = Convert.ChangeType(column1.Value, type1);
-                                            else if (!string.IsNullOrEmpty(column1.Value?.ToString()))
+                                            // A nullable property takes its underlying type. An
+                                            // empty cell leaves a value type null, which SetValue
+                                            // turns into its default, as with dates above.
+                                            var underlying = Nullable.GetUnderlyingType(type1) ?? type1;
+                                            if (!underlying.IsValueType || !string.IsNullOrEmpty(column1.Value?.ToString()))
                                                 val = Convert.ChangeType(column1.Value, underlying);
                                         }
                                         pi.SetValue(obj, val);
@@ -524,10 +523,9 @@ namespace Evrerel.Core.FileService
             }
             foreach (var item in source)
             {
-                // Values are joined as they are, without quoting or escaping, so a value
-                // containing the separator or a line break changes the column layout. Nulls become
+                // A value holding the separator, a quote or a line break is quoted. Nulls become
                 // empty fields.
-                builder.AppendLine(string.Join(splitString, cols.Select(s => s.GetValue(item, null))));
+                builder.AppendLine(string.Join(splitString, cols.Select(s => CsvValue(s.GetValue(item, null), splitString))));
                 // spaceRow adds that many blank lines after every record.
                 for (int i = 0; i < spaceRow; i++)
                 {
@@ -535,6 +533,19 @@ namespace Evrerel.Core.FileService
                 }
             }
             return encoding.GetBytes(builder.ToString());
+        }
+        /// <summary>
+        /// Wraps a value that holds the separator, a quote or a line break in quotes, doubling its
+        /// quotes, so it stays one CSV field.
+        /// </summary>
+        private static object CsvValue(object value, string splitString)
+        {
+            var text = value?.ToString();
+            if (text == null || !(text.Contains(splitString) || text.IndexOfAny(new[] { '"', '\r', '\n' }) >= 0))
+            {
+                return value;
+            }
+            return "\"" + text.Replace("\"", "\"\"") + "\"";
         }
         public byte[] ToText(IQueryable source, bool displayHeader = false, string splitString = ",", int spaceRow = 0)
         {
@@ -867,8 +878,9 @@ namespace Evrerel.Core.FileService
                         var value = row[name] == null ? null : row[name].ToObject(Type.GetType(type));
                         cells.Add(value);
                     }
-                    // As with query exports, values are not quoted or escaped.
-                    builder.AppendLine(string.Join(splitString, cells));
+                    // As with query exports, a value holding the separator, a quote or a line break is
+                    // quoted.
+                    builder.AppendLine(string.Join(splitString, cells.Select(v => CsvValue(v, splitString))));
                     for (int i = 0; i < spaceRow; i++)
                     {
                         builder.AppendLine();

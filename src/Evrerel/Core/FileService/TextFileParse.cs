@@ -36,14 +36,13 @@ namespace Evrerel.Core.FileService
                 while (!reader.EndOfStream)
                 {
                     columnLine = reader.ReadLine();
-                    // A data row with more tab fields than the header throws
-                    // IndexOutOfRangeException below.
                     var values = columnLine.Split('\t');
                     var datas = new ImportColumn[values.Length];
                     for (int i = 0; i < values.Length; i++)
                     {
-                        // Columns are numbered from 1, as in ExcelFileParse.
-                        datas[i] = new ImportColumn(i + 1, columnNames[i], values[i]);
+                        // Columns are numbered from 1, as in ExcelFileParse; a field past the
+                        // header has a null name, as a blank Excel header does.
+                        datas[i] = new ImportColumn(i + 1, i < columnNames.Length ? columnNames[i] : null, values[i]);
                     }
                     rtnDatas.Add(datas);
                 }
