@@ -70,24 +70,23 @@ namespace Evrerel.Core.FileService
             for (int i = 0; i < line.Length; i++)
             {
                 var c = line[i];
-                if (quoted)
+                if (quoted && c == '"' && i + 1 < line.Length && line[i + 1] == '"')
                 {
-                    if (c != '"')
-                        value.Append(c);
-                    else if (i + 1 < line.Length && line[i + 1] == '"')
-                        value.Append(line[++i]);
-                    else
-                        quoted = false;
+                    value.Append(line[++i]);
                 }
-                else if (c == '"' && value.Length == 0)
-                    quoted = true;
-                else if (c == ',')
+                else if (c == '"' && (quoted || value.Length == 0))
+                {
+                    quoted = !quoted;
+                }
+                else if (c == ',' && !quoted)
                 {
                     values.Add(value.ToString());
                     value.Clear();
                 }
                 else
+                {
                     value.Append(c);
+                }
             }
             values.Add(value.ToString());
             return values.ToArray();
