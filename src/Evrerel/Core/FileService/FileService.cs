@@ -359,7 +359,7 @@ namespace Evrerel.Core.FileService
                         //解析文件
                         list = new List<T>();
                         Type type = typeof(T);
-                        var assemble = System.Reflection.Assembly.GetAssembly(type);
+                        var assembly = System.Reflection.Assembly.GetAssembly(type);
                         // Properties are looked up once per call and matched to FieldName by
                         // exact, case-sensitive name.
                         PropertyInfo[] pis = type.GetProperties();
@@ -367,7 +367,7 @@ namespace Evrerel.Core.FileService
                         int seq = 1;
                         foreach (var rs in parseRs)
                         {
-                            var obj = assemble.CreateInstance(type.FullName);
+                            var obj = assembly.CreateInstance(type.FullName);
                             if (customConvertFunction != null)
                             {
                                 // The custom converter runs first. The standard column conversion
@@ -377,7 +377,7 @@ namespace Evrerel.Core.FileService
                                 obj = customConvertFunction((T)obj, columns, rs);
                                 if (obj == null)
                                 {
-                                    obj = assemble.CreateInstance(type.FullName);
+                                    obj = assembly.CreateInstance(type.FullName);
 
                                 }
                             }
@@ -417,27 +417,27 @@ namespace Evrerel.Core.FileService
                                         }
                                     }
                                     // ColumnNumber is 1-based, while the parsed row is 0-based.
-                                    var column1 = rs[colNum - 1];
+                                    var cell = rs[colNum - 1];
                                     var pi = pis.FirstOrDefault(f => f.Name == c.FieldName);
                                     if (pi != null)
                                     {
-                                        var type1 = pi.PropertyType;
+                                        var propertyType = pi.PropertyType;
                                         object val = null;
                                         // Spreadsheet dates usually arrive as numbers and are read
                                         // as OLE Automation dates. Example: 1.5 gives 1899-12-31
                                         // 12:00. Any other value is parsed as text.
-                                        if (type1 == typeof(DateTime) || type1 == typeof(DateTime?))
+                                        if (propertyType == typeof(DateTime) || propertyType == typeof(DateTime?))
                                         {
-                                            if (column1.Value != null)
+                                            if (cell.Value != null)
                                             {
-                                                //column1.Value为excel读取的数据转换成的类型
-                                                if (column1.Value is decimal || column1.Value is double || column1.Value is int)
+                                                //cell.Value为excel读取的数据转换成的类型
+                                                if (cell.Value is decimal || cell.Value is double || cell.Value is int)
                                                 {
-                                                    val = DateTime.FromOADate(Convert.ToDouble(column1.Value));
+                                                    val = DateTime.FromOADate(Convert.ToDouble(cell.Value));
                                                 }
                                                 else
                                                 {
-                                                    val = DateTime.Parse(column1.Value.ToString());
+                                                    val = DateTime.Parse(cell.Value.ToString());
                                                 }
                                             }
                                         }
@@ -446,9 +446,9 @@ namespace Evrerel.Core.FileService
                                             // A nullable property takes its underlying type. An
                                             // empty cell leaves a value type null, which SetValue
                                             // turns into its default, as with dates above.
-                                            var underlying = Nullable.GetUnderlyingType(type1) ?? type1;
-                                            if (!underlying.IsValueType || !string.IsNullOrEmpty(column1.Value?.ToString()))
-                                                val = Convert.ChangeType(column1.Value, underlying);
+                                            var underlying = Nullable.GetUnderlyingType(propertyType) ?? propertyType;
+                                            if (!underlying.IsValueType || !string.IsNullOrEmpty(cell.Value?.ToString()))
+                                                val = Convert.ChangeType(cell.Value, underlying);
                                         }
                                         pi.SetValue(obj, val);
                                     }
