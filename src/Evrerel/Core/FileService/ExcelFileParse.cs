@@ -20,7 +20,6 @@ namespace Evrerel.Core.FileService
                 ExcelWorksheet worksheet = pck.Workbook.Worksheets[0];
                 // Dimension is null on an empty sheet, so this throws there, unlike Parse.
                 int columnCount = worksheet.Dimension.Columns;
-                int rowCounts = worksheet.Dimension.Rows;
                 // Each key is used as a 1-based sheet row number, so it should match the Excel
                 // row, header being row 1.
                 foreach (var rowData in errorRows)

@@ -598,7 +598,7 @@ namespace Evrerel.Core.FileService
                 /*设置表头*/
                 for (var a = 1; a <= colCount; a++)
                 {
-                    var name = (string)cols[a - 1].Name;
+                    var name = cols[a - 1].Name;
                     // A column with no matching export definition gets a default one whose title
                     // is the property name.
                     var symbol = columns?.FirstOrDefault(f => f.Field == name);
